@@ -16,8 +16,15 @@ namespace CmlLib.Core.Installers
         public int TotalTasks { get; } = totalTasks;
     }
 
-    public class ParallelGameInstaller(int checkers, int downloaders, int capacity, HttpClient http)
+    /// <summary>Downloads the files in parallel; the stand-in checks sizes itself, so checkers and capacity go unused.</summary>
+    public class ParallelGameInstaller
     {
+        private readonly int _downloaders;
+        private readonly HttpClient _http;
+
+        public ParallelGameInstaller(int checkers, int downloaders, int capacity, HttpClient http)
+            => (_downloaders, _http) = (downloaders, http);
+
         public async Task InstallAsync(IEnumerable<GameFile> files, IProgress<InstallerProgressChangedEventArgs>? fileProgress,
             IProgress<ByteProgress>? byteProgress, CancellationToken ct)
         {
@@ -25,13 +32,13 @@ namespace CmlLib.Core.Installers
             long total = todo.Sum(f => f.Size), bytes = 0;
             int done = 0;
             fileProgress?.Report(new InstallerProgressChangedEventArgs("", 0, todo.Count));
-            var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, downloaders), CancellationToken = ct };
+            var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, _downloaders), CancellationToken = ct };
             await Parallel.ForEachAsync(todo, options, async (file, token) =>
             {
                 if (string.IsNullOrEmpty(file.Url)) throw new InvalidOperationException($"{file.Name} has no download address");
                 Directory.CreateDirectory(Path.GetDirectoryName(file.Path)!);
                 string part = file.Path + ".part";
-                using (var response = await http.GetAsync(file.Url, HttpCompletionOption.ResponseHeadersRead, token))
+                using (var response = await _http.GetAsync(file.Url, HttpCompletionOption.ResponseHeadersRead, token))
                 {
                     response.EnsureSuccessStatusCode();
                     await using var output = File.Create(part);
