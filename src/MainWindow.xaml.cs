@@ -169,6 +169,7 @@ namespace JaldaVo
         {
             "theme" => GTabTheme,
             "download" => GTabDownload,
+            "update" => GTabUpdate,
             _ => GTabLaunch   // 其他 -> 启动
         };
 
@@ -528,6 +529,7 @@ namespace JaldaVo
                 var option = LaunchService.BuildLaunchOption(
                     _session, ram, javaPath, BuildEffectiveJvmArgs(),
                     _config.WindowWidth, _config.WindowHeight, _config.FullScreen);
+                if (isolated) option.GameDirectory = Path.Combine(_config.GamePath, "versions", version);
                 var process = await _launchService.LaunchAsync(version, option, !ready);
                 if (process == null)
                 {

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
         if (Application.Current.Resources["ThemeColor"] is Brush theme)
             selected.Foreground = theme;
     }
-    private static void HighlightFilterText(Button selected, IEnumerable<Button> group)
+    private static void HighlightFilterText(Button selected, params Button[] group)
     {
         foreach (var b in group)
             b.ClearValue(Control.ForegroundProperty);

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace JaldaVo;
+
+public partial class App : Application
+{
+}
