@@ -1,4 +1,4 @@
-using System.Text;
+using System.IO.Compression;
 using CmlLib.Core.FileExtractors;
 using CmlLib.Core.VersionLoader;
 using JaldaVo.Services;
@@ -43,6 +43,9 @@ public class InstallTests : IDisposable
         _server.Add("/maven/m/n/2/n-2.jar", "maven");
         _server.Add("/index.json", $$"""{ "objects": { "icons/icon.png": { "hash": "{{AssetHash}}", "size": 4 } } }""");
         _server.Add($"/assets/ab/{AssetHash}", "icon");
+        LoaderService.ForgeMaven = u + "forge-maven/";
+        LoaderService.Mirror = u + "mirror/";
+        LoaderService.NeoForgeMaven = u + "neo/";
         _service.Configure(_game.Path, "official", 4);
     }
 
@@ -104,10 +107,6 @@ public class InstallTests : IDisposable
     [Fact]
     public async Task ForgeAndNeoForgeVersionListsNewestFirst()
     {
-        string u = _server.Url;
-        LoaderService.ForgeMaven = u + "forge-maven/";
-        LoaderService.Mirror = u + "mirror/";
-        LoaderService.NeoForgeMaven = u + "neo/";
         _server.Add("/forge-maven/net/minecraftforge/forge/maven-metadata.xml", """
             <metadata><versioning><versions>
               <version>1.20-46.0.14</version><version>1.20.1-47.1.0</version>
@@ -124,6 +123,36 @@ public class InstallTests : IDisposable
         Assert.Equal(["21.1.77", "21.1.5"], await LoaderService.GetNeoForgeVersionsAsync("1.21.1"));
         Assert.Equal(["21.0.1"], await LoaderService.GetNeoForgeVersionsAsync("1.21"));
         Assert.Equal(["20.2.3-beta"], await LoaderService.GetNeoForgeVersionsAsync("1.20.2"));
+    }
+
+    [Fact]
+    public async Task ForgeInstallRunsTheOfficialInstallerWithJavaAndReturnsItsVersionId()
+    {
+        var jar = new MemoryStream();
+        using (var zip = new ZipArchive(jar, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(zip.CreateEntry("version.json").Open()))
+            writer.Write("""{ "id": "1.20.1-forge-47.2.0" }""");
+        string installerPath = "net/minecraftforge/forge/1.20.1-47.2.0/forge-1.20.1-47.2.0-installer.jar";
+        _server.Files["/forge-maven/" + installerPath] = _server.Files["/mirror/maven/" + installerPath] = jar.ToArray();
+        using var tools = new TempDir();
+        string java = tools.WriteJava("java.sh", "echo installing client\n");
+        var lines = new List<string>();
+
+        string id = await _service.InstallVersionToAsync("1.20.1", _game.Path, "official", 4, "forge", "47.2.0", java,
+            loaderProgress: new SyncProgress<string>(lines.Add));
+
+        Assert.Equal("1.20.1-forge-47.2.0", id);
+        var args = File.ReadAllLines(java + ".args");
+        Assert.Equal(["-jar", "--installClient", _game.Path], [args[0], args[2], args[3]]);
+        Assert.EndsWith("forge-1.20.1-47.2.0-installer.jar", args[1]);
+        Assert.Contains("installing client", lines);
+        Assert.True(File.Exists(Path.Combine(_game.Path, "launcher_profiles.json")));
+
+        string failing = tools.WriteJava("failing.sh", "exit 3\n");
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _service.InstallVersionToAsync("1.20.1", _game.Path, "official", 4, "forge", "47.2.0", failing));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _service.InstallVersionToAsync("1.20.1", _game.Path, "official", 4, "neoforge", " ", java));
     }
 }
 

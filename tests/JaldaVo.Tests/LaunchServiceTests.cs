@@ -1,4 +1,7 @@
 using CmlLib.Core.Auth;
+using CmlLib.Core.Auth.Microsoft;
+using JaldaVo.Models;
+using XboxAuthNet.OAuth;
 using JaldaVo.Services;
 
 namespace JaldaVo.Tests;
@@ -29,8 +32,7 @@ public class LaunchServiceTests
             Library("a/b/1/b-1.jar"), Library("a/mac/1/mac-1.jar", """[ { "action": "allow", "os": { "name": "osx" } } ]"""));
         game.Write("versions/1.20.1/1.20.1.jar", "jar");
         game.Write("libraries/a/b/1/b-1.jar", "lib");
-        string java = game.Write("java.sh", "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
-        File.SetUnixFileMode(java, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string java = game.WriteJava("java.sh");
 
         using var service = new LaunchService();
         service.Configure(game.Path, "official", 4);
@@ -64,8 +66,7 @@ public class LaunchServiceTests
             """, Library("a/b/1/b-1.jar"));
         LayOutVersion(game, "forge-1.8.9", """ "inheritsFrom": "1.8.9", "mainClass": "net.minecraft.launchwrapper.Launch", """,
             Library("f/g/1/g-1.jar"));
-        string java = game.Write("java.sh", "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
-        File.SetUnixFileMode(java, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string java = game.WriteJava("java.sh");
 
         using var service = new LaunchService();
         service.Configure(game.Path, "official", 4);
@@ -124,5 +125,35 @@ public class LaunchServiceTests
         var loaded = ConfigService.LoadVersion(game.Path, "1.20.1");
         Assert.Equal((false, 3072, "/opt/java", "整合包"), (loaded.IsVersionIsolated, loaded.RamMb, loaded.JavaPath, loaded.Description));
         Assert.Single(Directory.GetFiles(Path.Combine(game.Path, "versions", "1.20.1")));
+    }
+
+    [Fact]
+    public void GlobalSettingsRoundTripAndDefaultToTheGameFolderBesideTheLauncher()
+    {
+        using var home = new TempDir();
+        string? saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home.Path);
+        try
+        {
+            Assert.Equal(ConfigService.DefaultGamePath(), ConfigService.LoadGlobal().GamePath);
+            ConfigService.SaveGlobal(new AppConfig { GamePath = "/games/mc", LastUsername = "Alex", ThemeColor = "#2E9D5B", MaxDownloadThreads = 8 });
+            var loaded = ConfigService.LoadGlobal();
+            Assert.Equal(("/games/mc", "Alex", "#2E9D5B", 8), (loaded.GamePath, loaded.LastUsername, loaded.ThemeColor, loaded.MaxDownloadThreads));
+            Assert.StartsWith(Path.Combine(home.Path, "SGCL"), ConfigService.AccountStorePath);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved); }
+    }
+
+    [Fact]
+    public void SignInFailuresAreDescribedFromTheWholeExceptionTree()
+    {
+        string text = LaunchService.DescribeLoginException(new AggregateException(
+            new MicrosoftOAuthException("service_unreachable", "no service"),
+            new InvalidOperationException("outer", new JEAuthException("NoXboxProfile", ""))));
+
+        Assert.Contains("错误代码：service_unreachable", text);
+        Assert.Contains("说明：no service", text);
+        Assert.Contains("• outer", text);
+        Assert.Contains("类型：NoXboxProfile", text);
     }
 }

@@ -63,5 +63,13 @@ sealed class TempDir : IDisposable
         return file;
     }
 
+    /// <summary>An executable shell script standing in for java: it writes the arguments it got to &lt;script&gt;.args.</summary>
+    public string WriteJava(string relative, string more = "")
+    {
+        string file = Write(relative, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n" + more);
+        File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return file;
+    }
+
     public void Dispose() => Directory.Delete(Path, true);
 }
