@@ -31,7 +31,7 @@ namespace CmlLib.Core.Installers
             var todo = files.DistinctBy(f => f.Path).Where(f => !File.Exists(f.Path) || (f.Size > 0 && new FileInfo(f.Path).Length != f.Size)).ToList();
             long total = todo.Sum(f => f.Size), bytes = 0;
             int done = 0;
-            fileProgress?.Report(new InstallerProgressChangedEventArgs("", 0, todo.Count));
+            if (todo.Count > 0) fileProgress?.Report(new InstallerProgressChangedEventArgs("", 0, todo.Count));
             var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, _downloaders), CancellationToken = ct };
             await Parallel.ForEachAsync(todo, options, async (file, token) =>
             {
