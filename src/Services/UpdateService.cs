@@ -108,7 +108,7 @@ public static class UpdateService
                 }
                 lastError = "version.json 格式不正确";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 lastError = ex.Message;
             }
@@ -286,6 +286,7 @@ public static class UpdateService
                 }
             }
         }
+        await dest.FlushAsync(ct);
         progress?.Report(100);
         if (info.Size > 0 && new FileInfo(target).Length != info.Size)
         {

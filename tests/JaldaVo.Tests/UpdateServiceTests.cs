@@ -27,12 +27,15 @@ public class UpdateServiceTests
     public async Task InstallerDownloadOverHttpChecksTheAnnouncedSize()
     {
         using var server = new LocalServer();
-        server.Add("/version.json", """{ "version": "2.0", "url": "files/setup.exe", "size": 99 }""");
+        server.Add("/version.json", """{ "version": "2.0", "url": "files/setup.exe", "size": 9 }""");
         server.Add("/files/setup.exe", "installer");
 
         var (info, _) = await UpdateService.CheckAsync(server.Url + "version.json");
 
         Assert.Equal(server.Url + "files/setup.exe", info!.InstallerUrl);
+        string installer = await UpdateService.DownloadInstallerAsync(info, null);
+        Assert.Equal("installer", File.ReadAllText(installer));
+        info.Size = 99;
         await Assert.ThrowsAsync<IOException>(() => UpdateService.DownloadInstallerAsync(info, null));
     }
 
