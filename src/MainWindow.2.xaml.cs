@@ -347,7 +347,7 @@ namespace JaldaVo
 
         private async Task LoadModrinthAsync()
         {
-            if (_modLoading) return;
+            if (_modLoading) { _modSearchPending = true; return; }
 
             string rawQuery = TxtSearchQuery.Text.Trim();
             string query = ModSearchAliases.BuildQuery(rawQuery);
@@ -377,6 +377,7 @@ namespace JaldaVo
                         relaxed = true;
                     }
                 }
+                _modFiltersRelaxed = relaxed;
 
                 _modTotalHits = result.TotalHits;
                 _modOffset = result.Items.Count;
@@ -413,6 +414,7 @@ namespace JaldaVo
                 _modLoading = false;
                 BtnSearchMods.IsEnabled = true;
                 ModBusyLoader.Visibility = Visibility.Collapsed;
+                if (_modSearchPending) { _modSearchPending = false; _ = LoadModrinthAsync(); }
             }
         }
 
@@ -432,8 +434,8 @@ namespace JaldaVo
                     _modOffset,
                     CurrentModSort,
                     30,
-                    CurrentModGameVersion,
-                    CurrentModLoader);
+                    _modFiltersRelaxed ? "" : CurrentModGameVersion,
+                    _modFiltersRelaxed ? "" : CurrentModLoader);
 
                 _modTotalHits = result.TotalHits;
                 _modOffset += result.Items.Count;
@@ -453,6 +455,7 @@ namespace JaldaVo
                 BtnSearchMods.IsEnabled = true;
                 BtnLoadMoreMods.IsEnabled = true;
                 ModBusyLoader.Visibility = Visibility.Collapsed;
+                if (_modSearchPending) { _modSearchPending = false; _ = LoadModrinthAsync(); }
             }
         }
 

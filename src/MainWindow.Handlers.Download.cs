@@ -246,7 +246,7 @@ public partial class MainWindow
                 var idx = 0;
                 foreach (var (path, downloadUrl) in fileMap)
                 {
-                    SetStatus($"正在下载整合包文件 {idx + 1}/{fileMap.Count}：{path}");
+                    SetStatus($"正在下载整合包文件 {++idx}/{fileMap.Count}：{path}");
                     var dest = Path.GetFullPath(Path.Combine(targetDir, path.Replace('/', Path.DirectorySeparatorChar)));
                     if (!dest.StartsWith(Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                             StringComparison.OrdinalIgnoreCase))
@@ -256,7 +256,6 @@ public partial class MainWindow
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                         var bytes = await http.GetByteArrayAsync(downloadUrl);
                         await File.WriteAllBytesAsync(dest, bytes);
-                        idx++;
                     }
                     catch { failCount++; }
                 }

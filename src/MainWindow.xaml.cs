@@ -373,6 +373,7 @@ namespace JaldaVo
                             ConfigService.SaveGlobal(_config);
                             ApplySessionToUI();
                             SetStatus("登录成功：" + session.Username);
+                            return;
                         }
                     }
                     catch (Exception ex2)

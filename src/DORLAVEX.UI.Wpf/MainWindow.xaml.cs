@@ -49,6 +49,7 @@ namespace JaldaVo
         private string _subTabKind = "resourcepack";
         private int _modOffset, _modTotalHits;
         private bool _modLoading;
+        private bool _modSearchPending, _modFiltersRelaxed;
         private bool _onlineLoading;
         private string _lastModQuery = "";
         private string _detectedLoader = "";
@@ -213,7 +214,7 @@ namespace JaldaVo
 
         private void SaveGlobalConfig()
         {
-            _config.GamePath = TxtGlobalGamePath.Text.Trim();
+            _config.GamePath = string.IsNullOrWhiteSpace(TxtGlobalGamePath.Text) ? ConfigService.DefaultGamePath() : TxtGlobalGamePath.Text.Trim();
             _config.JavaPath = TxtGlobalJavaPath.Text.Trim();
             _config.ModsPath = TxtModsPath.Text.Trim();
             _config.JvmArguments = TxtJvmArgs.Text.Trim();

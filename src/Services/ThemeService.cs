@@ -9,7 +9,10 @@ public static class ThemeService
 {
     public static void ApplyFromConfig(AppConfig config)
     {
-        if (ColorConverter.ConvertFromString(config.ThemeColor) is not Color color) return;
+        object? parsed;
+        try { parsed = ColorConverter.ConvertFromString(config.ThemeColor); }
+        catch (FormatException) { return; }
+        if (parsed is not Color color) return;
         var resources = Application.Current.Resources;
         resources["ThemeColor"] = new SolidColorBrush(color);
         resources["HoverColor"] = new SolidColorBrush(Color.FromArgb(0x22, color.R, color.G, color.B));

@@ -184,7 +184,7 @@ namespace JaldaVo.Dialogs
             if (string.IsNullOrWhiteSpace(dir)) { MessageBox.Show(this, "请填写安装目录", "提示", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             string source = (CmbSource.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "official";
             string loader = SelectedLoader;
-            if ((loader == "forge" || loader == "neoforge") && string.IsNullOrWhiteSpace(SelectedLoaderVersion))
+            if ((loader == "forge" || loader == "neoforge") && (string.IsNullOrWhiteSpace(SelectedLoaderVersion) || !CmbLoaderVersion.IsEnabled))
             {
                 MessageBox.Show(this, "请先选择加载器版本（或等待版本列表加载完成）", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -264,6 +264,7 @@ namespace JaldaVo.Dialogs
                 PbProgress.IsIndeterminate = false;
                 CmbLoader.IsEnabled = true;
                 CmbLoaderVersion.IsEnabled = true;
+                BtnCancel.IsEnabled = true;
                 if (!_completed)
                 {
                     BtnStart.Content = "重试";
@@ -339,8 +340,6 @@ namespace JaldaVo.Dialogs
             }
             finally
             {
-                _running = false;
-                BtnStart.IsEnabled = true;
                 PbProgress.IsIndeterminate = false;
             }
         }
@@ -373,7 +372,7 @@ namespace JaldaVo.Dialogs
 
         private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (_running)
+            if (_running && _cts?.IsCancellationRequested != true)
             {
                 if (MessageBox.Show(this, "正在下载，确定要取消并关闭吗？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
