@@ -23,7 +23,7 @@ namespace JaldaVo.Dialogs
         private bool _running;
         private bool _completed;
 
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+        [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
 
         public bool Completed => _completed;
@@ -59,14 +59,11 @@ namespace JaldaVo.Dialogs
             SourceInitialized += (_, _) => ApplyRoundedCorners();
             Loaded += delegate
             {
-                base.Opacity = 0.0;
-                DependencyProperty opacityProperty = OpacityProperty;
-                DoubleAnimation doubleAnimation = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(200.0));
-                DoubleAnimation doubleAnimation2 = doubleAnimation;
-                CubicEase cubicEase = new CubicEase();
-                cubicEase.EasingMode = EasingMode.EaseOut;
-                doubleAnimation2.EasingFunction = cubicEase;
-                BeginAnimation(opacityProperty, doubleAnimation);
+                Opacity = 0;
+                BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200))
+                {
+                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                });
             };
         }
 
@@ -77,7 +74,7 @@ namespace JaldaVo.Dialogs
             {
                 nint hwnd = new WindowInteropHelper(this).Handle;
                 int value = 2;
-                DwmSetWindowAttribute(hwnd, 33, ref value, 4);
+                DwmSetWindowAttribute(hwnd, 33, ref value, sizeof(int));
             }
             catch { }
         }
@@ -106,8 +103,7 @@ namespace JaldaVo.Dialogs
                 "neoforge" => "NeoForge 会自动安装（使用官方安装器）；仅支持 1.20.2 及以上版本。",
                 _ => ""
             };
-            string hint = TxtHint.Text;
-            HintBox.Visibility = string.IsNullOrEmpty(hint) ? Visibility.Collapsed : Visibility.Visible;
+            HintBox.Visibility = string.IsNullOrEmpty(TxtHint.Text) ? Visibility.Collapsed : Visibility.Visible;
             _ = LoadLoaderVersionsAsync(loader);
         }
 
@@ -202,7 +198,7 @@ namespace JaldaVo.Dialogs
             PbProgress.IsIndeterminate = true;
             StartLoaderAnimation();
 
-            Progress<CmlLib.Core.Installers.InstallerProgressChangedEventArgs> progress = new Progress<CmlLib.Core.Installers.InstallerProgressChangedEventArgs>(ev =>
+            var progress = new Progress<CmlLib.Core.Installers.InstallerProgressChangedEventArgs>(ev =>
             {
                 if (ev.TotalTasks > 0)
                 {
@@ -219,7 +215,7 @@ namespace JaldaVo.Dialogs
                     TxtDetail.Text = "";
                 }
             });
-            Progress<string> installerLog = new Progress<string>(text =>
+            var installerLog = new Progress<string>(text =>
             {
                 PbProgress.IsIndeterminate = true;
                 TxtStatus.Text = text;
@@ -279,7 +275,7 @@ namespace JaldaVo.Dialogs
         private void StartLoaderAnimation()
         {
             AnimPanel.Visibility = Visibility.Visible;
-            DoubleAnimation animation = new DoubleAnimation(-22.0, 26.0, TimeSpan.FromMilliseconds(320.0))
+            var animation = new DoubleAnimation(-22, 26, TimeSpan.FromMilliseconds(320))
             {
                 AutoReverse = true,
                 RepeatBehavior = RepeatBehavior.Forever,
