@@ -315,7 +315,7 @@ namespace JaldaVo
 
         private void LaunchService_FileProgressChanged(object? sender, InstallerProgressChangedEventArgs e)
         {
-            base.Dispatcher.Invoke(() =>
+            Dispatcher.Invoke(() =>
             {
                 if (e.TotalTasks > 0)
                 {

@@ -242,7 +242,6 @@ public partial class MainWindow
             var failCount = 0;
             if (fileMap.Count > 0)
             {
-                var http = DownloadHttp;
                 var idx = 0;
                 foreach (var (path, downloadUrl) in fileMap)
                 {
@@ -254,7 +253,7 @@ public partial class MainWindow
                     try
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                        var bytes = await http.GetByteArrayAsync(downloadUrl);
+                        var bytes = await DownloadHttp.GetByteArrayAsync(downloadUrl);
                         await File.WriteAllBytesAsync(dest, bytes);
                     }
                     catch { failCount++; }

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         }
         foreach (var item in CmbModGameVersion.Items.OfType<ComboBoxItem>())
         {
-            if (((item.Tag?.ToString() ?? "") == keep))
+            if ((item.Tag?.ToString() ?? "") == keep)
             {
                 CmbModGameVersion.SelectedItem = item;
                 return;
@@ -103,9 +103,8 @@ public partial class MainWindow : Window
             MessageBox.Show("该文件缺少下载地址，无法下载", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        var targetVerSel = SelectedTargetVersion;
-        if (targetVerSel.StartsWith("（")) targetVerSel = "";
-        var selected = targetVerSel;
+        var selected = SelectedTargetVersion;
+        if (selected.StartsWith("（")) selected = "";
         if (!string.IsNullOrEmpty(selected) &&
             !string.IsNullOrEmpty(file.GameVersion) &&
             file.GameVersion != "All Versions" &&
@@ -145,7 +144,7 @@ public partial class MainWindow : Window
     private string SelectedTargetVersion { get {
         var sel = CmbTargetVersion?.SelectedItem as string;
         if (sel != null && !sel.StartsWith("（")) return sel;
-        return string.IsNullOrEmpty(_managingVersion) ? CmbLocalVersions.SelectedItem?.ToString() ?? "" : _managingVersion!;
+        return string.IsNullOrEmpty(_managingVersion) ? CmbLocalVersions.SelectedItem?.ToString() ?? "" : _managingVersion;
     } }
     private void PopulateTargetVersionCombo()
     {
@@ -220,7 +219,7 @@ public partial class MainWindow : Window
         GSetTab_Update.Visibility = tab == "update" ? Visibility.Visible : Visibility.Collapsed;
         HighlightFilterText(btn, new[] { GTabLaunch, GTabTheme, GTabDownload, GTabUpdate });
         SlideVerticalPill(GTabPill, GTabPillTransform, btn, GTabHost, animate: true);
-        var content = tab switch { "theme" => (FrameworkElement)GSetTab_Theme, "download" => GSetTab_Download, "update" => GSetTab_Update, _ => GSetTab_Launch };
+        FrameworkElement content = tab switch { "theme" => GSetTab_Theme, "download" => GSetTab_Download, "update" => GSetTab_Update, _ => GSetTab_Launch };
         FadeInContent(content);
     }
     private async void BtnCheckUpdate_Click(object sender, RoutedEventArgs e)
@@ -309,15 +308,15 @@ public partial class MainWindow : Window
     private void BtnOpenUpdateSite_Click(object sender, RoutedEventArgs e)
     {
         string? source = _latestUpdate?.SourcePath;
-        string target = null!;
+        string? target = null;
         if (!string.IsNullOrWhiteSpace(source))
         {
-            if (source.StartsWith("http", StringComparison.OrdinalIgnoreCase)) target = source!;
+            if (source.StartsWith("http", StringComparison.OrdinalIgnoreCase)) target = source;
             else
             {
                 string? dir = Path.GetDirectoryName(source);
                 string? home = dir == null ? null : Path.Combine(dir, "index.html");
-                target = home != null && File.Exists(home) ? home : dir!;
+                target = home != null && File.Exists(home) ? home : dir;
             }
         }
         if (string.IsNullOrWhiteSpace(target))

@@ -87,7 +87,7 @@ namespace JaldaVo
             // Gentle sway so the launcher never looks frozen during the splash.
             if (SplashPickaxeRotate is not null)
             {
-                var sway = new DoubleAnimation(-22, 26, TimeSpan.FromMilliseconds(160 * 2))
+                var sway = new DoubleAnimation(-22, 26, TimeSpan.FromMilliseconds(320))
                 {
                     AutoReverse = true,
                     RepeatBehavior = RepeatBehavior.Forever,

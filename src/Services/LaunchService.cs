@@ -379,8 +379,7 @@ public sealed class LaunchService : IDisposable
     public async Task<string> InstallFabricAsync(string gameVersion)
     {
         EnsureLauncher();
-        var http = _http;
-        var installer = new FabricInstaller(http);
+        var installer = new FabricInstaller(_http);
         return await installer.Install(gameVersion, CurrentPath);
     }
 
