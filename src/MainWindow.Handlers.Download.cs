@@ -148,7 +148,7 @@ public partial class MainWindow
             Directory.CreateDirectory(tempDir);
             System.IO.Compression.ZipFile.ExtractToDirectory(dialog.FileName, tempDir);
 
-            var gameDir = Path.Combine(_config.GamePath, "versions");
+            var versionsDir = Path.Combine(_config.GamePath, "versions");
             var packName = Path.GetFileNameWithoutExtension(dialog.FileName);
             string? mcVersion = null;
             var fileMap = new List<(string Path, string Url)>();
@@ -203,7 +203,7 @@ public partial class MainWindow
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(mcVersion) || !Directory.Exists(Path.Combine(gameDir, mcVersion)))
+            if (string.IsNullOrWhiteSpace(mcVersion) || !Directory.Exists(Path.Combine(versionsDir, mcVersion)))
             {
                 MessageBox.Show(
                     $"整合包需要的基础版本「{mcVersion ?? "未知"}」尚未安装。\n\n" +
@@ -213,14 +213,14 @@ public partial class MainWindow
             }
 
             var safeName = SanitizeName(packName);
-            var targetDir = Path.Combine(gameDir, safeName);
+            var targetDir = Path.Combine(versionsDir, safeName);
             var suffix = 2;
             while (Directory.Exists(targetDir))
-                targetDir = Path.Combine(gameDir, $"{safeName} ({suffix++})");
+                targetDir = Path.Combine(versionsDir, $"{safeName} ({suffix++})");
             var gameId = Path.GetFileName(targetDir);
             Directory.CreateDirectory(targetDir);
 
-            var vanillaJson = Path.Combine(gameDir, mcVersion, $"{mcVersion}.json");
+            var vanillaJson = Path.Combine(versionsDir, mcVersion, $"{mcVersion}.json");
             var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(vanillaJson)) as
                 System.Text.Json.Nodes.JsonObject ??
                 throw new InvalidOperationException("基础版本的 json 无法解析");
@@ -228,7 +228,7 @@ public partial class MainWindow
             File.WriteAllText(Path.Combine(targetDir, $"{gameId}.json"),
                 json.ToJsonString());
 
-            var sourceJar = Path.Combine(gameDir, mcVersion, $"{mcVersion}.jar");
+            var sourceJar = Path.Combine(versionsDir, mcVersion, $"{mcVersion}.jar");
             if (File.Exists(sourceJar))
                 File.Copy(sourceJar, Path.Combine(targetDir, $"{gameId}.jar"), true);
 

@@ -191,7 +191,7 @@ public sealed class LaunchService : IDisposable
         Directory.CreateDirectory(targetDir);
         var path = new MinecraftPath(targetDir);
 
-        bool combinedUseMirror = downloadSource == "bmclapi";
+        bool mirrorSelected = downloadSource == "bmclapi";
 
         // 回退框架（与 DownloadVersionAsync 同）
         Exception? lastEx = null;
@@ -199,7 +199,7 @@ public sealed class LaunchService : IDisposable
         {
             try
             {
-                var tempLauncher = new MinecraftLauncher(CreateParameters(path, useMirror: combinedUseMirror || attempt == 1, maxThreads));
+                var tempLauncher = new MinecraftLauncher(CreateParameters(path, useMirror: mirrorSelected || attempt == 1, maxThreads));
                 EventHandler<InstallerProgressChangedEventArgs>? handler = (_, e) => progress?.Report(e);
                 tempLauncher.FileProgressChanged += handler;
                 try
@@ -213,10 +213,10 @@ public sealed class LaunchService : IDisposable
                     // 安装加载器，返回实际可启动的版本名
                     return loader switch
                     {
-                        "fabric" => await FabricService.InstallAsync(version, path, useMirror: combinedUseMirror || attempt == 1, loaderProgress, cancellationToken),
+                        "fabric" => await FabricService.InstallAsync(version, path, useMirror: mirrorSelected || attempt == 1, loaderProgress, cancellationToken),
                         "quilt" => await new QuiltInstaller(_http).Install(version, path) ?? version,
-                        "forge" => await LoaderService.InstallForgeAsync(version, RequireLoaderVersion(loader, loaderVersion), targetDir, javaPath, useMirror: combinedUseMirror || attempt == 1, loaderProgress, cancellationToken),
-                        "neoforge" => await LoaderService.InstallNeoForgeAsync(RequireLoaderVersion(loader, loaderVersion), targetDir, javaPath, useMirror: combinedUseMirror || attempt == 1, loaderProgress, cancellationToken),
+                        "forge" => await LoaderService.InstallForgeAsync(version, RequireLoaderVersion(loader, loaderVersion), targetDir, javaPath, useMirror: mirrorSelected || attempt == 1, loaderProgress, cancellationToken),
+                        "neoforge" => await LoaderService.InstallNeoForgeAsync(RequireLoaderVersion(loader, loaderVersion), targetDir, javaPath, useMirror: mirrorSelected || attempt == 1, loaderProgress, cancellationToken),
                         _ => version    // 其他：按原版启动
                     };
                 }
@@ -230,7 +230,7 @@ public sealed class LaunchService : IDisposable
                 if (cancellationToken.IsCancellationRequested) throw;
                 lastEx = ex;
                 // attempt==0 失败：
-                if (combinedUseMirror || attempt == 1) throw;   // 用户配了 BMCLAPI 或本轮已是镜像 → 直接抛
+                if (mirrorSelected || attempt == 1) throw;   // 用户配了 BMCLAPI 或本轮已是镜像 → 直接抛
                 MirrorFallbackActivated?.Invoke(this, EventArgs.Empty);
                 // 下一轮 attempt=1 用镜像
             }
