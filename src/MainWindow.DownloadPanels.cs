@@ -103,7 +103,7 @@ namespace JaldaVo
         private void LoadLocalJavaList()
         {
             LstLocalJava.Items.Clear();
-            var found = Services.JavaLocator.FindAll();
+            var found = JavaLocator.FindAll();
             foreach (var path in found)
             {
                 // 解析根目录名，让用户知道这是哪个 Java
@@ -128,10 +128,10 @@ namespace JaldaVo
 
         private void BtnOpenJavaFolder_Click(object sender, RoutedEventArgs e)
         {
-            string? folder = Path.GetDirectoryName(Services.JavaInstaller.DefaultJavaPath);
+            string? folder = Path.GetDirectoryName(JavaInstaller.DefaultJavaPath);
             OpenFolder(folder == null
-                ? Services.JavaInstaller.JavaDir
-                : Path.GetDirectoryName(folder) ?? Services.JavaInstaller.JavaDir);
+                ? JavaInstaller.JavaDir
+                : Path.GetDirectoryName(folder) ?? JavaInstaller.JavaDir);
         }
 
         // ====== 世界管理 ======

@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             ImgDetailIcon.Source = null;
             if (!string.IsNullOrWhiteSpace(item.IconUrl))
             {
-                try { ImgDetailIcon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(item.IconUrl)); } catch { }
+                try { ImgDetailIcon.Source = new BitmapImage(new Uri(item.IconUrl)); } catch { }
             }
             LstDetailVersions.Items.Clear();
             DetailBusyLoader.Visibility = Visibility.Visible;

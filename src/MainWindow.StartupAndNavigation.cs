@@ -55,7 +55,7 @@ namespace JaldaVo
         private string _detectedLoader = "";
         private const string OwnerName = "示例作者";
         private bool _rebuildingModFilters;
-        private JaldaVo.Services.UpdateInfo? _latestUpdate;
+        private UpdateInfo? _latestUpdate;
 
         public MainWindow()
         {
@@ -266,7 +266,7 @@ namespace JaldaVo
                 return;
             }
             var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-            page.BeginAnimation(System.Windows.UIElement.OpacityProperty,
+            page.BeginAnimation(UIElement.OpacityProperty,
                 new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease });
             tr.BeginAnimation(TranslateTransform.XProperty,
                 new DoubleAnimation(55 * dir, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = ease });
@@ -328,7 +328,7 @@ namespace JaldaVo
         {
             if (sender is not Button btn || btn.ContextMenu == null) return;
             btn.ContextMenu.PlacementTarget = btn;
-            btn.ContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+            btn.ContextMenu.Placement = PlacementMode.Bottom;
             btn.ContextMenu.IsOpen = true;
         }
     }
